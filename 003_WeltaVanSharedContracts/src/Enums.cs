@@ -11,7 +11,8 @@ public enum ConnectionState
     Pairing,
     Connected,
     Reconnecting,
-    Failed
+    Failed,
+    Idle
 }
 
 /// <summary>Cihaz kimliği — ne tür bir yüzeyin yönetildiği.</summary>
@@ -22,7 +23,9 @@ public enum DeviceKind
     SamsungTizen,
     LgWebOs,
     WindowsAgent,
-    Generic
+    Generic,
+    Computer,
+    WindowsDevice
 }
 
 public enum DeviceType { Unknown, Phone, Tablet, Desktop, Tv }
@@ -30,7 +33,7 @@ public enum DeviceType { Unknown, Phone, Tablet, Desktop, Tv }
 /// <summary>Eşleşme (pairing) metodu.</summary>
 public enum PairingMethod { Pin, QrCode, ManualIp, Usb }
 
-public enum SessionMode { ViewOnly, FullControl }
+public enum SessionMode { ViewOnly, FullControl, MediaCast }
 
 /// <summary>Agent tarafından desteklenen yetenekler bayrağı.</summary>
 [Flags]
@@ -67,6 +70,7 @@ public enum SessionPermissions
     Screenshot       = 1 << 8,
     ScreenRecord     = 1 << 9,
     AutoReconnect    = 1 << 10,
+    Default = ViewScreen | TouchAndGestures | Keyboard | Clipboard,
     All = ViewScreen | TouchAndGestures | Keyboard | Clipboard | SendFiles | ReceiveFiles | Audio | Microphone | Screenshot | ScreenRecord | AutoReconnect
 }
 
@@ -76,7 +80,8 @@ public enum ScreenOrientation
     Portrait,
     Landscape,
     PortraitReversed,
-    LandscapeReversed
+    LandscapeReversed,
+    Unknown
 }
 
 /// <summary>Video kalite modu.</summary>

@@ -17,5 +17,5 @@ public sealed class RegisteredDevice
     public bool IsTrusted { get; set; }
     public DateTimeOffset? LastConnected { get; set; }
     public SessionPermissions DefaultPermissions { get; set; } = SessionPermissions.Default;
-    public QualityMode PreferredQuality { get; set; } = QualityMode.Balanced720p30;
+    public QualityMode PreferredQuality { get; set; } = QualityMode.Balanced;
 }

@@ -34,7 +34,7 @@ public sealed class SessionController : IDisposable
     public ConnectionState State { get; private set; } = ConnectionState.Idle;
     public DeviceInfo? RemoteDevice { get; private set; }
     public SessionPermissions Permissions { get; private set; } = SessionPermissions.None;
-    public SessionMode Mode { get; private set; } = SessionMode.Control;
+    public SessionMode Mode { get; private set; } = SessionMode.FullControl;
     public ScreenConfiguration Screen { get; private set; } = new();
 
     public string ControllerName { get; set; } = Environment.MachineName;
@@ -66,7 +66,7 @@ public sealed class SessionController : IDisposable
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         _ = _channel.ReceiveLoopAsync(_cts.Token);
 
-        SetState(ConnectionState.PairingPending);
+        SetState(ConnectionState.Pairing);
         await _channel.SendAsync(MessageType.PairingRequest, new PairingRequestPayload
         {
             ControllerName = ControllerName,
@@ -86,8 +86,8 @@ public sealed class SessionController : IDisposable
     public async Task SendInputAsync(Input.InputCommand cmd)
     {
         if (_channel == null || Mode == SessionMode.ViewOnly) return;
-        if (!Permissions.HasFlag(SessionPermissions.RemoteControl) &&
-            cmd.Type is not (MessageType.Key or MessageType.Text or MessageType.GlobalAction))
+        if (!Permissions.HasFlag(SessionPermissions.TouchAndGestures) &&
+            cmd.Type is not (MessageType.KeyCommand or MessageType.TextInput or MessageType.GlobalAction))
             return;
         await _channel.SendAsync(cmd.Type, cmd.Payload).ConfigureAwait(false);
     }
@@ -95,15 +95,15 @@ public sealed class SessionController : IDisposable
     public async Task SendTextAsync(string text)
     {
         if (_channel == null || Mode == SessionMode.ViewOnly) return;
-        if (!Permissions.HasFlag(SessionPermissions.TextInput)) return;
-        await _channel.SendAsync(MessageType.Text, new TextInputPayload { Text = text }).ConfigureAwait(false);
+        if (!Permissions.HasFlag(SessionPermissions.Keyboard)) return;
+        await _channel.SendAsync(MessageType.TextInput, new TextInputPayload { Text = text }).ConfigureAwait(false);
     }
 
     public async Task SendKeyAsync(KeyCommandType key)
     {
         if (_channel == null || Mode == SessionMode.ViewOnly) return;
-        if (!Permissions.HasFlag(SessionPermissions.TextInput)) return;
-        await _channel.SendAsync(MessageType.Key, new KeyCommandPayload { Key = key }).ConfigureAwait(false);
+        if (!Permissions.HasFlag(SessionPermissions.Keyboard)) return;
+        await _channel.SendAsync(MessageType.KeyCommand, new KeyCommandPayload { Key = key }).ConfigureAwait(false);
     }
 
     public async Task SendGlobalActionAsync(GlobalActionType action)
@@ -146,7 +146,7 @@ public sealed class SessionController : IDisposable
                 if (RemoteDevice is { } info)
                     DeviceInfoReceived?.Invoke(info);
                 break;
-            case MessageType.ScreenConfig:
+            case MessageType.ScreenConfiguration:
                 if (env.GetPayload<ScreenConfiguration>() is { } sc)
                 {
                     Screen = sc;
@@ -165,7 +165,7 @@ public sealed class SessionController : IDisposable
                     ScreenChanged?.Invoke(Screen);
                 }
                 break;
-            case MessageType.Video:
+            case MessageType.VideoFrame:
                 if (env.GetPayload<VideoFramePayload>() is { } vf)
                     VideoFrameReceived?.Invoke(vf, frame.Binary);
                 break;
@@ -186,7 +186,7 @@ public sealed class SessionController : IDisposable
                 Teardown();
                 SetState(ConnectionState.Idle);
                 break;
-            case MessageType.Error:
+            case MessageType.ErrorMessage:
                 if (env.GetPayload<ErrorPayload>() is { } err) ErrorReceived?.Invoke(err);
                 break;
         }
@@ -253,7 +253,7 @@ public sealed class SessionController : IDisposable
 
     private void OnClosed()
     {
-        if (State is ConnectionState.Connected or ConnectionState.PairingPending)
+        if (State is ConnectionState.Connected or ConnectionState.Pairing)
             SetState(ConnectionState.Disconnected);
     }
 

@@ -21,7 +21,7 @@ public sealed class NetworkHost
 
     public DeviceKind Kind =>
         HasWeltaVanAgent ? DeviceKind.Computer :
-        IsSamsungTv ? DeviceKind.SamsungTv :
+        IsSamsungTv ? DeviceKind.SamsungTizen :
         DeviceKind.WindowsDevice;
 
     /// <summary>Numeric IP for stable sorting.</summary>

@@ -25,9 +25,9 @@ public sealed class TlsControlTransport : IControlTransport
 
         var ssl = await TlsFactory.AuthenticateClientAsync(
             tcp.GetStream(),
-            serverName: host,
-            expectedThumbprint: _pinnedThumbprint,
-            onRemoteThumbprint: t => _lastServerThumbprint = t,
+            targetHost: host,
+            pinnedThumbprint: _pinnedThumbprint,
+            onServerThumbprint: t => _lastServerThumbprint = t,
             ct: ct).ConfigureAwait(false);
 
         return ssl;

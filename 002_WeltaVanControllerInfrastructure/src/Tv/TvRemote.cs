@@ -18,7 +18,7 @@ public sealed class SamsungTvRemote : ITvRemote, IDisposable
     private readonly string _clientName;
     private string _lastHost = "";
 
-    public DeviceKind Kind => DeviceKind.SamsungTv;
+    public DeviceKind Kind => DeviceKind.SamsungTizen;
     public bool IsConnected => _ws?.State == WebSocketState.Open;
     public string? Token { get; private set; }
 
@@ -164,11 +164,11 @@ public static class SamsungKeyMap
 {
     public static string Map(RemoteKey key) => key switch
     {
-        RemoteKey.DirectionUp => "KEY_UP",
-        RemoteKey.DirectionDown => "KEY_DOWN",
-        RemoteKey.DirectionLeft => "KEY_LEFT",
-        RemoteKey.DirectionRight => "KEY_RIGHT",
-        RemoteKey.Enter => "KEY_ENTER",
+        RemoteKey.Up => "KEY_UP",
+        RemoteKey.Down => "KEY_DOWN",
+        RemoteKey.Left => "KEY_LEFT",
+        RemoteKey.Right => "KEY_RIGHT",
+        RemoteKey.Ok => "KEY_ENTER",
         RemoteKey.Back => "KEY_RETURN",
         RemoteKey.Home => "KEY_HOME",
         RemoteKey.Menu => "KEY_MENU",
@@ -184,16 +184,16 @@ public static class SamsungKeyMap
         RemoteKey.FastForward => "KEY_FF",
         RemoteKey.Power => "KEY_POWER",
         RemoteKey.Source => "KEY_SOURCE",
-        RemoteKey.Number0 => "KEY_0",
-        RemoteKey.Number1 => "KEY_1",
-        RemoteKey.Number2 => "KEY_2",
-        RemoteKey.Number3 => "KEY_3",
-        RemoteKey.Number4 => "KEY_4",
-        RemoteKey.Number5 => "KEY_5",
-        RemoteKey.Number6 => "KEY_6",
-        RemoteKey.Number7 => "KEY_7",
-        RemoteKey.Number8 => "KEY_8",
-        RemoteKey.Number9 => "KEY_9",
+        RemoteKey.Digit0 => "KEY_0",
+        RemoteKey.Digit1 => "KEY_1",
+        RemoteKey.Digit2 => "KEY_2",
+        RemoteKey.Digit3 => "KEY_3",
+        RemoteKey.Digit4 => "KEY_4",
+        RemoteKey.Digit5 => "KEY_5",
+        RemoteKey.Digit6 => "KEY_6",
+        RemoteKey.Digit7 => "KEY_7",
+        RemoteKey.Digit8 => "KEY_8",
+        RemoteKey.Digit9 => "KEY_9",
         _ => "KEY_ENTER"
     };
 }
