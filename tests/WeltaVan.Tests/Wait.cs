@@ -1,0 +1,23 @@
+using System.Diagnostics;
+using System.Net.NetworkInformation;
+
+namespace WeltaVan.Tests;
+
+internal static class Wait
+{
+    /// <summary>Polls until the condition holds, failing after ten seconds.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out");
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>Broadcasts and sweeps run only inside the namespace of tests/isolated.sh.</summary>
+    public static void RequireIsolatedNetwork() =>
+        Assert.True(NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Name == "wv0"),
+            "not inside tests/isolated.sh (no interface wv0): refusing to broadcast or sweep the machine's own network");
+}
