@@ -1,0 +1,49 @@
+using System.Collections.Concurrent;
+using WeltaVan.Controller.Infrastructure.Tv;
+using WeltaVan.Shared.Contracts;
+using WeltaVan.Stubs.SamsungTv;
+using static WeltaVan.Tests.Wait;
+
+namespace WeltaVan.Tests.Infrastructure;
+
+public class TvRemoteTests
+{
+    [Fact]
+    public async Task RemoteGetsATokenSendsKeysTextAndAppsAndReusesTheToken()
+    {
+        await using var tv = new SamsungTvStandIn(0, 0);
+        var received = new ConcurrentQueue<string>();
+        tv.Received += received.Enqueue;
+        await tv.StartAsync();
+
+        using var remote = new SamsungTvRemote("Test", wsPort: tv.WsPort, restPort: tv.RestPort);
+        var first = await remote.ConnectAsync("127.0.0.1", null);
+        Assert.True(first.Success, first.Error);
+        Assert.False(string.IsNullOrEmpty(first.Token));
+        Assert.Equal(DeviceKind.SamsungTizen, remote.Kind);
+
+        await remote.SendKeyAsync(RemoteKey.Ok);
+        await remote.SendKeyAsync(RemoteKey.Digit7);
+        await remote.SendTextAsync("Salam dünya");
+        await remote.LaunchAppAsync("3201907018807");
+        await Until(() => received.Count == 4);
+        Assert.Equal(new[] { "key KEY_ENTER", "key KEY_7", "text Salam dünya", "app 3201907018807" }, received);
+
+        await remote.DisconnectAsync();
+        Assert.False(remote.IsConnected);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => remote.SendKeyAsync(RemoteKey.Home));
+
+        var again = await remote.ConnectAsync("127.0.0.1", first.Token);
+        Assert.Equal((true, first.Token), (again.Success, again.Token));
+    }
+
+    [Fact]
+    public async Task ConnectToAClosedPortFailsAndSendingWithoutAConnectionThrows()
+    {
+        using var remote = new SamsungTvRemote(wsPort: 1, restPort: 1);
+        var result = await remote.ConnectAsync("127.0.0.1", null);
+        Assert.Equal((false, null), (result.Success, result.Token));
+        Assert.NotNull(result.Error);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => remote.SendTextAsync("x"));
+    }
+}
