@@ -126,8 +126,8 @@ public sealed class SessionController : IDisposable
                 await _channel.SendAsync(MessageType.SessionStop, new SessionStopPayload { Reason = reason }).ConfigureAwait(false);
         }
         catch { /* best-effort */ }
-        Teardown();
         SetState(ConnectionState.Idle);
+        Teardown();
     }
 
     // ---------- inbound ----------

@@ -164,8 +164,8 @@ public sealed class SessionTests : IDisposable
     {
         await ConnectAsync();
         await _session.StopAsync();
-        Assert.Equal(ConnectionState.Idle, _session.State);
         await Until(() => _received.Any(e => e.Type == MessageType.SessionStop));
+        Assert.Equal(new[] { ConnectionState.Connected, ConnectionState.Idle }, _states.Skip(2));
         Assert.Equal("controller-stop", ReceivedOf(MessageType.SessionStop).GetPayload<SessionStopPayload>()!.Reason);
 
         await ConnectAsync();
