@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using WeltaVan.Controller.Core.Devices;
 using WeltaVan.Controller.Infrastructure.Discovery;
 using WeltaVan.Stubs.Agent;
-using static WeltaVan.Tests.Wait;
+using static WeltaVan.Tests.TestHelpers;
 
 namespace WeltaVan.Tests.Infrastructure;
 

@@ -17,7 +17,7 @@ public class NetworkScannerTests
     [Fact]
     public async Task ScanFindsSelfGatewayWithItsPortsAndAnArpOnlyHostSorted()
     {
-        Wait.RequireIsolatedNetwork();
+        TestHelpers.RequireIsolatedNetwork();
         Process.Start("ip", "neigh replace 10.77.0.9 lladdr 8c:79:f5:00:00:09 dev wv0 nud permanent").WaitForExit();
         var listeners = new[] { 47821, 8002, 8001, 554, 37777 }.Select(p => new TcpListener(IPAddress.Parse("10.77.0.2"), p)).ToList();
         listeners.ForEach(l => l.Start());

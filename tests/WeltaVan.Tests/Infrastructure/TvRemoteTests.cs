@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using WeltaVan.Controller.Infrastructure.Tv;
 using WeltaVan.Shared.Contracts;
 using WeltaVan.Stubs.SamsungTv;
-using static WeltaVan.Tests.Wait;
+using static WeltaVan.Tests.TestHelpers;
 
 namespace WeltaVan.Tests.Infrastructure;
 

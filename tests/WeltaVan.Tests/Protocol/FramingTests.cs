@@ -1,9 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
 using WeltaVan.Shared.Contracts;
 using WeltaVan.Shared.Contracts.Messages;
 using WeltaVan.Shared.Protocol;
 using WeltaVan.Shared.Protocol.Framing;
+using static WeltaVan.Tests.TestHelpers;
 
 namespace WeltaVan.Tests.Protocol;
 
@@ -62,21 +61,10 @@ public class FramingTests
     public void DecodingANullHeaderRaises() =>
         Assert.Throws<ProtocolException>(() => MessageCodec.DecodeHeader("null"u8));
 
-    private static async Task<(Stream, Stream)> ConnectedPairAsync()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var server = await listener.AcceptTcpClientAsync();
-        listener.Stop();
-        return (client.GetStream(), server.GetStream());
-    }
-
     [Fact]
     public async Task ChannelDeliversMessagesAndBinaryThenReportsClosed()
     {
-        var (a, b) = await ConnectedPairAsync();
+        var (a, b) = await LoopbackPairAsync();
         using var sender = new MessageChannel(a) { SessionId = "sid" };
         using var receiver = new MessageChannel(b);
         var frames = new List<Frame>();
@@ -101,7 +89,7 @@ public class FramingTests
     [Fact]
     public async Task ChannelReportsFaultedOnABadPrefix()
     {
-        var (a, b) = await ConnectedPairAsync();
+        var (a, b) = await LoopbackPairAsync();
         using var receiver = new MessageChannel(b);
         var faulted = new TaskCompletionSource<Exception>();
         receiver.Faulted += e => faulted.TrySetResult(e);

@@ -1,8 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using WeltaVan.Shared.Protocol.Security;
+using static WeltaVan.Tests.TestHelpers;
 
 namespace WeltaVan.Tests.Protocol;
 
@@ -40,14 +39,9 @@ public class SecurityTests
     private static async Task<(Task<Stream> server, Stream client)> TlsPairAsync(string? pinned, Action<string>? seen)
     {
         var cert = EphemeralCertificate.Create();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var tcp = new TcpClient();
-        await tcp.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var accepted = await listener.AcceptTcpClientAsync();
-        listener.Stop();
-        var server = TlsFactory.AuthenticateServerAsync(accepted.GetStream(), cert).ContinueWith(t => (Stream)t.Result);
-        var client = await TlsFactory.AuthenticateClientAsync(tcp.GetStream(), "localhost",
+        var (tcpClient, tcpServer) = await LoopbackPairAsync();
+        var server = TlsFactory.AuthenticateServerAsync(tcpServer, cert).ContinueWith(t => (Stream)t.Result);
+        var client = await TlsFactory.AuthenticateClientAsync(tcpClient, "localhost",
             pinned == "server" ? EphemeralCertificate.Thumbprint(cert) : pinned, seen);
         return (server, client);
     }

@@ -9,7 +9,7 @@ using WeltaVan.Shared.Contracts;
 using WeltaVan.Shared.Contracts.Messages;
 using WeltaVan.Shared.Protocol;
 using WeltaVan.Stubs.Agent;
-using static WeltaVan.Tests.Wait;
+using static WeltaVan.Tests.TestHelpers;
 
 namespace WeltaVan.Tests.Session;
 
