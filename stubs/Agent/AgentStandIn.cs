@@ -33,14 +33,14 @@ public sealed class AgentStandIn : IDisposable
     /// <summary>Every message received from a controller, after it is printed.</summary>
     public event Action<Envelope>? Received;
 
-    public AgentStandIn(int port = ProtocolConstants.DefaultControlPort, string? pin = null, string name = "WeltaVan agent stand-in")
+    public AgentStandIn(int port = ProtocolConstants.DefaultControlPort, string? pin = null, string? name = null)
     {
         Pin = pin ?? PairingCrypto.GeneratePin();
         _listener = new TcpListener(IPAddress.Any, port);
         Device = new DeviceInfo
         {
             DeviceId = PairingCrypto.NewId(),
-            Name = name,
+            Name = name ?? "WeltaVan agent stand-in",
             Manufacturer = "WeltaVan",
             Model = "Agent stand-in",
             Type = DeviceType.Phone,

@@ -2,13 +2,11 @@
 using WeltaVan.Shared.Protocol;
 using WeltaVan.Stubs.Agent;
 
-string Arg(string name, string fallback) =>
-    Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : fallback;
+string? Arg(string name) =>
+    Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
 
 using var agent = new AgentStandIn(
-    int.Parse(Arg("--port", ProtocolConstants.DefaultControlPort.ToString())),
-    Arg("--pin", "") is { Length: > 0 } pin ? pin : null,
-    Arg("--name", "WeltaVan agent stand-in"));
+    int.Parse(Arg("--port") ?? ProtocolConstants.DefaultControlPort.ToString()), Arg("--pin"), Arg("--name"));
 agent.Start();
 agent.StartDiscovery();
 Console.WriteLine($"[agent] listening on port {agent.Port}, PIN {agent.Pin}, thumbprint {agent.Thumbprint}");
