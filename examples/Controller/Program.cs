@@ -15,7 +15,8 @@ using WeltaVan.Shared.Protocol;
 
 string? Arg(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
 
-var pin = Arg("--pin") ?? throw new ArgumentException("usage: Controller --pin PIN [--host HOST] [--port PORT]");
+var pin = Arg("--pin");
+if (pin is null) { Console.Error.WriteLine("usage: Controller --pin PIN [--host HOST] [--port PORT]"); return 2; }
 var host = Arg("--host");
 var port = int.Parse(Arg("--port") ?? ProtocolConstants.DefaultControlPort.ToString());
 using var loggers = LoggerFactory.Create(b => b.AddSimpleConsole(o => o.SingleLine = true));
@@ -86,8 +87,8 @@ await session.SendGlobalActionAsync(GlobalActionType.Home);
 await session.RequestQualityAsync(QualityMode.High);
 
 // Record the device with what the session learned, then print the registry.
-var store = new JsonDeviceStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-    "WeltaVan", "devices.json"), new DpapiSecretProtector());
+var store = new JsonDeviceStore(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+    Environment.SpecialFolderOption.Create), "WeltaVan", "devices.json"), new DpapiSecretProtector());
 var remote = session.RemoteDevice!;
 await store.UpsertAsync(new RegisteredDevice
 {
