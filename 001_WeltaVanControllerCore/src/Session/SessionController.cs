@@ -54,6 +54,8 @@ public sealed class SessionController : IDisposable
         string host, int port, string pin, SessionMode mode,
         SessionPermissions requested, CancellationToken ct = default)
     {
+        Teardown();
+        _cts?.Dispose();
         Mode = mode;
         SetState(ConnectionState.Connecting);
 
@@ -67,15 +69,24 @@ public sealed class SessionController : IDisposable
         _ = _channel.ReceiveLoopAsync(_cts.Token);
 
         SetState(ConnectionState.Pairing);
-        await _channel.SendAsync(MessageType.PairingRequest, new PairingRequestPayload
+        try
         {
-            ControllerName = ControllerName,
-            ControllerId = ControllerId,
-            Method = PairingMethod.Pin,
-            Pin = pin,
-            RequestedMode = mode,
-            RequestedPermissions = requested,
-        }, _cts.Token).ConfigureAwait(false);
+            await _channel.SendAsync(MessageType.PairingRequest, new PairingRequestPayload
+            {
+                ControllerName = ControllerName,
+                ControllerId = ControllerId,
+                Method = PairingMethod.Pin,
+                Pin = pin,
+                RequestedMode = mode,
+                RequestedPermissions = requested,
+            }, _cts.Token).ConfigureAwait(false);
+        }
+        catch
+        {
+            Teardown();
+            SetState(ConnectionState.Failed);
+            throw;
+        }
 
         _lastInboundMs = _clock.NowMs;
         _ = HeartbeatLoopAsync(_cts.Token);
@@ -269,7 +280,14 @@ public sealed class SessionController : IDisposable
     private void Teardown()
     {
         try { _cts?.Cancel(); } catch { /* already disposed */ }
-        _channel?.Dispose();
+        if (_channel != null)
+        {
+            // A late Closed or Faulted from this channel must not act on the next one.
+            _channel.FrameReceived -= OnFrame;
+            _channel.Faulted -= OnFaulted;
+            _channel.Closed -= OnClosed;
+            _channel.Dispose();
+        }
         _channel = null;
     }
 

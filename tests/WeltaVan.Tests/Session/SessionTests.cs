@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net.NetworkInformation;
 using System.Security.Authentication;
 using Microsoft.Extensions.Logging.Abstractions;
 using WeltaVan.Controller.Core.Abstractions;
@@ -51,6 +52,9 @@ public sealed class SessionTests : IDisposable
     }
 
     private Envelope ReceivedOf(MessageType type) => _received.Last(e => e.Type == type);
+
+    private int OpenConnections() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+        .Count(c => c.LocalEndPoint.Port == _agent.Port && c.State == TcpState.Established);
 
     [Fact]
     public async Task RightPinConnectsWithTheGrantedPermissionsScreenAndFrame()
@@ -169,6 +173,11 @@ public sealed class SessionTests : IDisposable
         Assert.Equal("controller-stop", ReceivedOf(MessageType.SessionStop).GetPayload<SessionStopPayload>()!.Reason);
 
         await ConnectAsync();
+        Assert.Equal(ConnectionState.Connected, _session.State);
+
+        // Connecting again without a stop closes the earlier connection.
+        await ConnectAsync();
+        await Until(() => OpenConnections() == 1);
         Assert.Equal(ConnectionState.Connected, _session.State);
     }
 }
