@@ -54,10 +54,11 @@ public sealed class UdpDiscovery : IDeviceDiscovery
     private async Task ListenAndProbeAsync(CancellationToken ct)
     {
         // The sender and receiver share this socket, so replies arrive on the port the outgoing
-        // probes use; it is disposed when the receive loop ends.
+        // probes use; it is bound here, before either loop starts, and disposed when the receive loop ends.
         using var udp = new UdpClient();
         udp.EnableBroadcast = true;
         udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
         var probe = Encoding.UTF8.GetBytes("WELTAVAN?");
         var broadcast = new IPEndPoint(IPAddress.Broadcast, 47820);
 

@@ -68,14 +68,15 @@ public sealed class JsonDeviceStore : IDeviceStore
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var data = LoadDecrypted();
+            var data = LoadDecrypted(forWrite: true);
             action(data.Devices);
             SaveEncrypted(data);
         }
         finally { _gate.Release(); }
     }
 
-    private Persisted LoadDecrypted()
+    /// <summary>An unreadable file reads as empty, but throws before a write, so that it is not overwritten.</summary>
+    private Persisted LoadDecrypted(bool forWrite = false)
     {
         if (!File.Exists(_path)) return new Persisted();
         try
@@ -87,7 +88,7 @@ public sealed class JsonDeviceStore : IDeviceStore
                     d.DeviceKey = _protector.Unprotect(d.DeviceKey);
             return data;
         }
-        catch
+        catch when (!forWrite)
         {
             return new Persisted();
         }

@@ -47,8 +47,9 @@ public sealed class SamsungTvRemote : ITvRemote, IDisposable
             _ws = ws;
             Token = token;
 
-            // Read until ms.channel.connect (token may arrive in the first frame).
-            var granted = await AwaitChannelConnectAsync(ws, ct).ConfigureAwait(false);
+            // Read until ms.channel.connect (token may arrive in the first frame); a TV that refuses closes first.
+            var granted = await AwaitChannelConnectAsync(ws, ct).ConfigureAwait(false)
+                ?? throw new InvalidOperationException("TV bağlantını rədd etdi");
             if (!string.IsNullOrEmpty(granted)) Token = granted;
 
             _loopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -129,7 +130,7 @@ public sealed class SamsungTvRemote : ITvRemote, IDisposable
         using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true };
         using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(5) };
         var url = $"http://{_lastHost}:{_restPort}/api/v2/applications/{appId}";
-        await http.PostAsync(url, null, ct).ConfigureAwait(false);
+        (await http.PostAsync(url, null, ct).ConfigureAwait(false)).EnsureSuccessStatusCode();
     }
 
     private async Task SendJsonAsync(object payload, CancellationToken ct)

@@ -36,11 +36,14 @@ public sealed class DeviceStoreTests : IDisposable
     }
 
     [Fact]
-    public async Task AnUnreadableFileGivesAnEmptyList()
+    public async Task AnUnreadableFileGivesAnEmptyListAndIsNotOverwritten()
     {
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
         File.WriteAllText(Path, "{ not json");
-        Assert.Empty(await new JsonDeviceStore(Path, new DpapiSecretProtector()).GetAllAsync());
+        var store = new JsonDeviceStore(Path, new DpapiSecretProtector());
+        Assert.Empty(await store.GetAllAsync());
+        await Assert.ThrowsAnyAsync<System.Text.Json.JsonException>(() => store.UpsertAsync(new RegisteredDevice { DeviceId = "a" }));
+        Assert.Equal("{ not json", File.ReadAllText(Path));
     }
 
     [Fact]

@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using WeltaVan.Controller.Infrastructure.Tv;
 using WeltaVan.Shared.Contracts;
 using WeltaVan.Stubs.SamsungTv;
@@ -38,12 +41,27 @@ public class TvRemoteTests
     }
 
     [Fact]
-    public async Task ConnectToAClosedPortFailsAndSendingWithoutAConnectionThrows()
+    public async Task ConnectToAClosedPortOrARefusingTvFailsAndSendingWithoutAConnectionThrows()
     {
         using var remote = new SamsungTvRemote(wsPort: 1, restPort: 1);
         var result = await remote.ConnectAsync("127.0.0.1", null);
         Assert.Equal((false, null), (result.Success, result.Token));
         Assert.NotNull(result.Error);
         await Assert.ThrowsAsync<InvalidOperationException>(() => remote.SendTextAsync("x"));
+
+        // A TV that refuses closes the socket before ms.channel.connect.
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var tv = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        tv.Start();
+        _ = Task.Run(async () =>
+        {
+            var ws = (await (await tv.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+            await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "refused", default);
+        });
+        using var refused = new SamsungTvRemote(useTls: false, wsPort: port);
+        Assert.False((await refused.ConnectAsync("127.0.0.1", null)).Success);
     }
 }
