@@ -236,10 +236,10 @@ public sealed class SessionController : IDisposable
         {
             while (!ct.IsCancellationRequested)
             {
-                await Task.Delay(2000, ct).ConfigureAwait(false);
+                await Task.Delay(ProtocolConstants.HeartbeatIntervalMs, ct).ConfigureAwait(false);
                 if (_channel == null) break;
 
-                if (_clock.NowMs - _lastInboundMs > 8000)
+                if (_clock.NowMs - _lastInboundMs > ProtocolConstants.HeartbeatTimeoutMs)
                 {
                     _log.LogWarning("Heartbeat timeout, bağlantı itdi");
                     Teardown();

@@ -13,6 +13,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using WeltaVan.Shared.Protocol;
 
 namespace WeltaVan.Controller.Infrastructure.Discovery;
 
@@ -23,7 +24,7 @@ public static class NetworkScanner
     /// Each port maps to a tag, and a host gets the flag for every tag whose port accepts a TCP
     /// connect, so one host can carry several flags.
     /// </summary>
-    static readonly (int Port, string What)[] Probes = { (47821, "weltavan"), (8002, "samsung"), (8001, "samsung"), (554, "camera"), (37777, "camera") };
+    static readonly (int Port, string What)[] Probes = { (ProtocolConstants.DefaultControlPort, "weltavan"), (8002, "samsung"), (8001, "samsung"), (554, "camera"), (37777, "camera") };
 
     /// <summary>
     /// Native IP Helper call used by SendArp, which resolves a MAC through an ARP request even for

@@ -60,7 +60,7 @@ public sealed class UdpDiscovery : IDeviceDiscovery
         udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         udp.Client.Bind(new IPEndPoint(IPAddress.Any, 0));
         var probe = Encoding.UTF8.GetBytes("WELTAVAN?");
-        var broadcast = new IPEndPoint(IPAddress.Broadcast, 47820);
+        var broadcast = new IPEndPoint(IPAddress.Broadcast, ProtocolConstants.DefaultDiscoveryPort);
 
         _ = Task.Run(async () =>
         {

@@ -46,11 +46,11 @@ public sealed class FrameReader
 
         // Both limits are checked before any buffer is allocated, so the prefix alone cannot
         // request a buffer above 65536 or 33554432 bytes.
-        if (headerLen <= 0 || headerLen > 65536)
+        if (headerLen <= 0 || headerLen > ProtocolConstants.MaxJsonHeaderBytes)
         {
             throw new ProtocolException($"Yanlış başlıq uzunluğu: {headerLen}");
         }
-        if (binaryLen < 0 || binaryLen > 33554432)
+        if (binaryLen < 0 || binaryLen > ProtocolConstants.MaxFrameBytes)
         {
             throw new ProtocolException($"Yanlış binary uzunluğu: {binaryLen}");
         }

@@ -19,7 +19,7 @@ public sealed class FrameWriter
         var header = MessageCodec.EncodeHeader(envelope);
 
         // Düzgün ölçü yoxlaması: başlıq 64 KB-dan böyük ola bilməz.
-        if (header.Length > 65536)
+        if (header.Length > ProtocolConstants.MaxJsonHeaderBytes)
             throw new ProtocolException($"Başlıq həddi aşdı: {header.Length}");
 
         // [4B hdrLen][4B binLen][hdr][bin]
