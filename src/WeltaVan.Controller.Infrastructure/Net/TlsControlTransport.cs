@@ -23,13 +23,11 @@ public sealed class TlsControlTransport : IControlTransport
         var tcp = new TcpClient { NoDelay = true };
         await tcp.ConnectAsync(host, port, ct).ConfigureAwait(false);
 
-        var ssl = await TlsFactory.AuthenticateClientAsync(
+        return await TlsFactory.AuthenticateClientAsync(
             tcp.GetStream(),
             targetHost: host,
             pinnedThumbprint: _pinnedThumbprint,
             onServerThumbprint: t => _lastServerThumbprint = t,
             ct: ct).ConfigureAwait(false);
-
-        return ssl;
     }
 }
