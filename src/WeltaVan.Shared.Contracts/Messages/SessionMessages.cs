@@ -51,7 +51,7 @@ public sealed record SessionStartPayload
 
     public ScreenConfiguration Screen { get; init; } = new();
 
-    public SessionPermissions Permissions { get; init; } = new();
+    public SessionPermissions Permissions { get; init; } = SessionPermissions.None;
 }
 
 /// <summary>
