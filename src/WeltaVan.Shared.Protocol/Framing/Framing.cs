@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using WeltaVan.Shared.Protocol;
 
 namespace WeltaVan.Shared.Protocol.Framing;
